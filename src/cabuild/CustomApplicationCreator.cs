@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Seldelio.ZENDAVIK.Support;
+using Seldelio.ZENDAVIK.Support.CustomApplicationTypes;
+
+namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
+{
+    class CustomApplicationCreator
+    {
+        internal enum ProgramReturnCodes
+        {
+            Success = 0,
+            GeneralFailure,
+            UnknownInputArgument,
+            BadArgumentFormat,
+            InputDataMissing,
+            BadFileExtension,
+            FailedToCreateMetadata,
+            InputFilesMissing,
+            FailedToOpenCertificate,
+            CertificateNotCapableOfSigning,
+            BadCertificateChain,
+            NoToolLicence,
+            FailedToSignData,
+            InvalidTypeSpecified
+        }
+
+        internal class Properties
+        {
+        internal string InputFile;
+        internal string OutputFile;
+        internal string CertificatePath;
+        internal string CertificatePassword;
+        internal string Name;
+        internal string Description;
+        internal int VersionMajor;                
+        internal int VersionMinor;
+        internal int VersionBuild;
+        internal int VersionIssue;
+        internal int RawType;
+        }
+
+        internal static Dictionary<ProgramReturnCodes, string> ReturnCodeLookup = new Dictionary<ProgramReturnCodes, string>
+        {
+            { ProgramReturnCodes.Success, "Success." },
+            { ProgramReturnCodes.GeneralFailure, "A general failure occurred, but no further detail is available." },
+            { ProgramReturnCodes.UnknownInputArgument, "One or more arguments were not recognised." },
+            { ProgramReturnCodes.BadArgumentFormat, "The argument(s) supplied were invalid." },
+            { ProgramReturnCodes.InputDataMissing, "One or more required input data components were missing." },
+            { ProgramReturnCodes.BadFileExtension, "Incorrect file extension specified." },
+            { ProgramReturnCodes.FailedToCreateMetadata, "The application metadata could not be created." },
+            { ProgramReturnCodes.InputFilesMissing, "One or more input files are missing." },
+            { ProgramReturnCodes.FailedToOpenCertificate, "Failed to open the certificate for signing." },
+            { ProgramReturnCodes.CertificateNotCapableOfSigning, "The supplied certificate cannot be used for signing purposes." },
+            { ProgramReturnCodes.BadCertificateChain, "The certificate chain is invalid." },
+            { ProgramReturnCodes.FailedToSignData, "The application data signing failed." },
+            { ProgramReturnCodes.InvalidTypeSpecified, "The application type specified is invalid." }
+
+        };
+
+        internal Properties WorkingProperties;
+
+        internal CustomApplicationCreator()
+        {
+            WorkingProperties = new Properties();
+        }
+
+
+        private bool ValidateCertificateChain(X509Certificate2 cert)
+        {
+            var chain = new X509Chain();
+            chain.ChainPolicy.ExtraStore.Add((new X509Certificate2(Convert.FromBase64String("<BASE64_CUSTOM_APPLICATIONS_CA_CERTIFICATE>"))));
+            chain.ChainPolicy.ExtraStore.Add((new X509Certificate2(Convert.FromBase64String("<BASE64_ROOT_CA_CERTIFICATE>"))));
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreWrongUsage;
+            chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;            
+
+            chain.Build(cert);
+
+            if(chain.ChainStatus.Length == 1)
+            {
+                if(chain.ChainStatus.First().Status == X509ChainStatusFlags.UntrustedRoot)
+                {
+                    if(chain.ChainElements.Count != (chain.ChainPolicy.ExtraStore.Count + 1))
+                    {
+                        return false;
+                    }
+
+                    for(int i=1; i<chain.ChainElements.Count; i++)
+                    {
+                        if(chain.ChainElements[i].Certificate.Thumbprint != chain.ChainPolicy.ExtraStore[i-1].Thumbprint)
+                        {
+                            return false;
+                        }
+                    }
+
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Converts a relative file path to an absolute one, if required.
+        /// </summary>
+        private void ConvertPath(string x, out string y)
+        {
+            if(Path.IsPathRooted(x) == true)
+            {
+                y = x;
+            }
+            else
+            {
+                y = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), x);
+            }
+        }
+
+        private ProgramReturnCodes BuildOutputFile(X509Certificate2 cert, byte[] metadata)
+        {
+            using (FileStream inputFile = File.OpenRead(WorkingProperties.InputFile))
+            using (MemoryStream stage1Stream = new MemoryStream())
+            {
+                stage1Stream.Write(ByteStuffing.PrimitiveToLittleArray((uint)(metadata.Length)).ToArray(), 0, 4);
+                stage1Stream.Write(metadata, 0, metadata.Length);
+
+                int bytesRead = 0;
+                int temp = 0;
+
+                do
+                {
+                    byte[] buffer = new byte[1024];
+                    temp = inputFile.Read(buffer, 0, buffer.Length);
+                    stage1Stream.Write(buffer, 0, temp);
+                    bytesRead += temp;
+                }
+                while (temp > 0);
+
+                using (var outputStream = new MemoryStream())
+                {
+                    stage1Stream.Seek(0, SeekOrigin.Begin);
+
+                    try
+                    {
+                        var msHash = (HashAlgorithm)CryptoConfig.CreateFromName("SHA1");
+                        byte[] stage1Hash = msHash.ComputeHash(stage1Stream);
+                        byte[] signedData = ((RSACryptoServiceProvider)cert.PrivateKey).SignData(stage1Hash, "SHA1");
+                        byte[] certData = cert.GetRawCertData();
+
+                        outputStream.Write(ByteStuffing.PrimitiveToLittleArray((uint)(certData.Length)).ToArray(), 0, 4);
+                        outputStream.Write(certData, 0, certData.Length);
+                        outputStream.Write(signedData, 0, signedData.Length);
+
+                        stage1Stream.Seek(0, SeekOrigin.Begin);
+
+                        temp = 0;
+
+                        do
+                        {
+                            byte[] buffer = new byte[1024];
+                            temp = stage1Stream.Read(buffer, 0, buffer.Length);
+                            outputStream.Write(buffer, 0, temp);
+                        }
+                        while (temp > 0);
+
+                        outputStream.Seek(0, SeekOrigin.Begin);
+
+                        using (FileStream outputFile = File.Create(WorkingProperties.OutputFile))
+                        {
+                            temp = 0;
+
+                            do
+                            {
+                                byte[] buffer = new byte[1024];
+                                temp = outputStream.Read(buffer, 0, buffer.Length);
+                                outputFile.Write(buffer, 0, temp);
+                            }
+                            while (temp > 0);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        return ProgramReturnCodes.FailedToSignData;
+                    }
+                }
+            }
+
+            return ProgramReturnCodes.Success;
+        }
+
+        internal ProgramReturnCodes Run()
+        {
+            if (Enum.IsDefined(typeof(Metadata.CoreType), WorkingProperties.RawType) == true && WorkingProperties.RawType != (int)Metadata.CoreType.MajorCoreInvalid)
+            {
+                if (string.IsNullOrEmpty(WorkingProperties.InputFile) == false &&
+                    string.IsNullOrEmpty(WorkingProperties.OutputFile) == false &&
+                    string.IsNullOrEmpty(WorkingProperties.CertificatePath) == false &&
+                    string.IsNullOrEmpty(WorkingProperties.CertificatePassword) == false &&
+                    string.IsNullOrEmpty(WorkingProperties.Name) == false &&
+                    string.IsNullOrEmpty(WorkingProperties.Description) == false
+                    )
+                {
+                    ConvertPath(WorkingProperties.InputFile, out WorkingProperties.InputFile);
+                    ConvertPath(WorkingProperties.OutputFile, out WorkingProperties.OutputFile);
+                    ConvertPath(WorkingProperties.CertificatePath, out WorkingProperties.CertificatePath);
+                    
+                    if (File.Exists(WorkingProperties.InputFile) == true &&
+                        File.Exists(WorkingProperties.CertificatePath) == true)
+                    {
+                        if (Path.GetExtension(WorkingProperties.OutputFile) == ".pvsgapp" &&
+                            Path.GetExtension(WorkingProperties.CertificatePath) == ".pfx")
+                        {
+                            var md = new Metadata();
+
+                            md.Name = WorkingProperties.Name;
+                            md.Description = WorkingProperties.Description;
+                            md.VersionMajor = WorkingProperties.VersionMajor;
+                            md.VersionMinor = WorkingProperties.VersionMinor;
+                            md.VersionBuild = WorkingProperties.VersionBuild;
+                            md.VersionIssue = WorkingProperties.VersionIssue;
+                            md.BuildDate = DateTime.Now.ToBinary();
+                            md.Type = (Metadata.CoreType)WorkingProperties.RawType;
+
+                            int metadataLength = 0;
+                            byte[] metadata = Metadata.Serialise(md, ref metadataLength);
+
+                            if (metadata != null)
+                            {
+                                try
+                                {
+                                    var cert = new X509Certificate2(WorkingProperties.CertificatePath, WorkingProperties.CertificatePassword);
+
+                                    if (cert.HasPrivateKey == true)
+                                    {
+                                        if (ValidateCertificateChain(cert) == true)
+                                        {
+                                            Console.WriteLine("CustomApplicationCreator SUCCESS.");
+                                            return BuildOutputFile(cert, metadata);
+                                        }
+                                        else
+                                        {
+                                            Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.BadCertificateChain, ReturnCodeLookup[ProgramReturnCodes.BadCertificateChain]);
+                                            return ProgramReturnCodes.BadCertificateChain;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.CertificateNotCapableOfSigning, ReturnCodeLookup[ProgramReturnCodes.CertificateNotCapableOfSigning]);
+                                        return ProgramReturnCodes.CertificateNotCapableOfSigning;
+                                    }
+                                }
+                                catch
+                                {
+                                    Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.FailedToOpenCertificate, ReturnCodeLookup[ProgramReturnCodes.FailedToOpenCertificate]);
+                                    return ProgramReturnCodes.FailedToOpenCertificate;
+                                }                                
+                            }
+                            else
+                            {
+                                Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.FailedToCreateMetadata, ReturnCodeLookup[ProgramReturnCodes.FailedToCreateMetadata]);
+                                return ProgramReturnCodes.FailedToCreateMetadata;
+                            }
+                        }
+                        else
+                        {
+                            Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.BadFileExtension, ReturnCodeLookup[ProgramReturnCodes.BadFileExtension]);
+                            return ProgramReturnCodes.BadFileExtension;
+                        }
+                    }
+                    else
+                    {
+                        Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.InputFilesMissing, ReturnCodeLookup[ProgramReturnCodes.InputFilesMissing]);
+                        Console.WriteLine("InputFile: {0}", WorkingProperties.InputFile);
+                        Console.WriteLine("InputFile: {0}", WorkingProperties.CertificatePath);
+                        return ProgramReturnCodes.InputFilesMissing;
+                    }
+                }
+                else
+                {
+                    Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.InputDataMissing, ReturnCodeLookup[ProgramReturnCodes.InputDataMissing]);
+                    return ProgramReturnCodes.InputDataMissing;
+                }
+            }
+            else
+            {
+                Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", ProgramReturnCodes.InvalidTypeSpecified, ReturnCodeLookup[ProgramReturnCodes.InvalidTypeSpecified]);
+                return ProgramReturnCodes.InvalidTypeSpecified;
+            }
+        }
+    }
+}
