@@ -70,7 +70,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-in specified, but the value was missing.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-out":
@@ -79,7 +79,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-out specified, but the value was missing.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-cert":
@@ -88,7 +88,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-cert specified, but the value was missing.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-certpw":
@@ -97,7 +97,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-certpw specified, but the value was missing.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-name":
@@ -106,7 +106,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-name specified, but the value was missing.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-desc":
@@ -115,7 +115,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-desc specified, but the value was missing.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-type":
@@ -124,7 +124,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-type specified, but the value was missing or malformed.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-vermajor":
@@ -133,7 +133,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-vermajor specified, but the value was missing or malformed.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-verminor":
@@ -142,7 +142,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-verminor specified, but the value was missing or malformed.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-verbuild":
@@ -151,7 +151,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-verbuild specified, but the value was missing or malformed.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         case "-verissue":
@@ -160,12 +160,12 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                             else
                             {
                                 Console.WriteLine("-verissue specified, but the value was missing or malformed.");
-                                return (int)CustomApplicationCreator.ProgramReturnCodes.MissingArguments;
+                                return (int)CustomApplicationCreator.ProgramReturnCodes.BadArgumentFormat;
                             }
                             break;
                         default:
                             Console.WriteLine("Unknown argument {0} specified. The program cannot continue.", args[i]);
-                            return (int)CustomApplicationCreator.ProgramReturnCodes.UnknownArgument;
+                            return (int)CustomApplicationCreator.ProgramReturnCodes.UnknownInputArgument;
                     }
                 }
                 return (int)cac.Run();
@@ -173,7 +173,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
             else
             {
                 Console.WriteLine("You do not have a licence to use this tool.");
-                return (int)CustomApplicationCreator.ProgramReturnCodes.Unlicensed;
+                return (int)CustomApplicationCreator.ProgramReturnCodes.NoToolLicence;
             }
             #endregion
         }

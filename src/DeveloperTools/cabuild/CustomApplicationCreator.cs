@@ -58,6 +58,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
             { ProgramReturnCodes.FailedToOpenCertificate, "Failed to open the certificate for signing." },
             { ProgramReturnCodes.CertificateNotCapableOfSigning, "The supplied certificate cannot be used for signing purposes." },
             { ProgramReturnCodes.BadCertificateChain, "The certificate chain is invalid." },
+            { ProgramReturnCodes.NoToolLicence, "You do not have a licence to use this tool." },
             { ProgramReturnCodes.FailedToSignData, "The application data signing failed." },
             { ProgramReturnCodes.InvalidTypeSpecified, "The application type specified is invalid." }
 
