@@ -9,11 +9,13 @@ using static Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator.CustomApp
 
 namespace cabuild.Tests
 {
-    public class CustomApplicationCreatorTests
+    public class CustomApplicationCreatorTests : IDisposable
     {
         static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
         readonly string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         readonly byte[] input = { 1, 2, 3, 4, 5 };
+
+        public void Dispose() => Directory.Delete(work, true);
 
         CustomApplicationCreator Creator(Action<Properties> change = null)
         {
