@@ -55,6 +55,10 @@ namespace cabuild.Tests
             Assert.True(key.VerifyData(SHA1.Create().ComputeHash(signed), "SHA1", signature));
             Assert.Equal(signed.Length - 4 - input.Length, BitConverter.ToInt32(signed, 0));
             Assert.Equal(input, signed.Skip(signed.Length - input.Length));
+
+            string shown = ProgramTests.CaptureConsole(() => Assert.Equal(ProgramReturnCodes.FailedToSignData,
+                Run(p => p.OutputFile = Path.Combine(work, "missing", "app.pvsgapp"))));
+            Assert.DoesNotContain("SUCCESS", shown);
         }
 
         [Fact]

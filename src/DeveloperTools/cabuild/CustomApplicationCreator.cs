@@ -240,8 +240,16 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                                     {
                                         if (ValidateCertificateChain(cert) == true)
                                         {
-                                            Console.WriteLine("CustomApplicationCreator SUCCESS.");
-                                            return BuildOutputFile(cert, metadata);
+                                            ProgramReturnCodes result = BuildOutputFile(cert, metadata);
+                                            if (result == ProgramReturnCodes.Success)
+                                            {
+                                                Console.WriteLine("CustomApplicationCreator SUCCESS.");
+                                            }
+                                            else
+                                            {
+                                                Console.WriteLine("CustomApplicationCreator ERROR: {0}:{1}", result, ReturnCodeLookup[result]);
+                                            }
+                                            return result;
                                         }
                                         else
                                         {
