@@ -110,15 +110,15 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
         /// <summary>
         /// Converts a relative file path to an absolute one, if required.
         /// </summary>
-        private void ConvertPath(string x, out string y)
+        private void ConvertPath(string path, out string absolutePath)
         {
-            if(Path.IsPathRooted(x) == true)
+            if(Path.IsPathRooted(path) == true)
             {
-                y = x;
+                absolutePath = path;
             }
             else
             {
-                y = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), x);
+                absolutePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), path);
             }
         }
 
