@@ -131,16 +131,14 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                 stage1Stream.Write(metadata, 0, metadata.Length);
 
                 int bytesRead = 0;
-                int temp = 0;
 
                 do
                 {
                     byte[] buffer = new byte[1024];
-                    temp = inputFile.Read(buffer, 0, buffer.Length);
-                    stage1Stream.Write(buffer, 0, temp);
-                    bytesRead += temp;
+                    bytesRead = inputFile.Read(buffer, 0, buffer.Length);
+                    stage1Stream.Write(buffer, 0, bytesRead);
                 }
-                while (temp > 0);
+                while (bytesRead > 0);
 
                 using (var outputStream = new MemoryStream())
                 {
@@ -159,29 +157,29 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
 
                         stage1Stream.Seek(0, SeekOrigin.Begin);
 
-                        temp = 0;
+                        bytesRead = 0;
 
                         do
                         {
                             byte[] buffer = new byte[1024];
-                            temp = stage1Stream.Read(buffer, 0, buffer.Length);
-                            outputStream.Write(buffer, 0, temp);
+                            bytesRead = stage1Stream.Read(buffer, 0, buffer.Length);
+                            outputStream.Write(buffer, 0, bytesRead);
                         }
-                        while (temp > 0);
+                        while (bytesRead > 0);
 
                         outputStream.Seek(0, SeekOrigin.Begin);
 
                         using (FileStream outputFile = File.Create(WorkingProperties.OutputFile))
                         {
-                            temp = 0;
+                            bytesRead = 0;
 
                             do
                             {
                                 byte[] buffer = new byte[1024];
-                                temp = outputStream.Read(buffer, 0, buffer.Length);
-                                outputFile.Write(buffer, 0, temp);
+                                bytesRead = outputStream.Read(buffer, 0, buffer.Length);
+                                outputFile.Write(buffer, 0, bytesRead);
                             }
-                            while (temp > 0);
+                            while (bytesRead > 0);
                         }
                     }
                     catch (Exception)
