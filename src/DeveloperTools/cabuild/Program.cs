@@ -44,7 +44,7 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                 if (args != null && args.Length == 0)
                 {
                     ShowHelp();
-                    return 0;
+                    return (int)CustomApplicationCreator.ProgramReturnCodes.Success;
                 }
                 cac = new CustomApplicationCreator();
                 for (int i = 0; i < args.Length; i++)
@@ -57,11 +57,11 @@ namespace Seldelio.ZENDAVIK.DeveloperTools.CustomApplicationCreator
                         case "-h":
                         case "--help":
                             ShowHelp();
-                            return 0;
+                            return (int)CustomApplicationCreator.ProgramReturnCodes.Success;
                         case "-e":
                         case "--eula":
                             PrintEULA();
-                            return 0;
+                            return (int)CustomApplicationCreator.ProgramReturnCodes.Success;
                         #endregion
 
                         case "-in":
